@@ -130,4 +130,14 @@ public class AvdmTests
         Avdm("-list");
         Assert.Contains("This command must be run as Administrator!", AvdmAsNobody("-install"));
     }
+
+    [Fact]
+    public void HelpHtmShipsBesideAvdmAndDocumentsEveryCommand()
+    {
+        string docs = File.ReadAllText(Path.Combine(Path.GetDirectoryName(AvdmExe)!, "help.htm"));
+        var commands = Avdm("-help").Split('\n').Select(line => line.Trim()).Where(line => line.StartsWith('-'))
+            .Select(line => line.Split(' ')[0]).ToList();
+        Assert.Equal(10, commands.Count);
+        Assert.All(commands, command => Assert.Contains("<code>" + command, docs));
+    }
 }
